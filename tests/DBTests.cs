@@ -139,21 +139,19 @@ public class DBTests
 		AssertRow(appts.Rows[1], "Long Name Of Exactly 32 Letters!", "2007-12-17 16:05", "2007-12-17 16:50", "OP22");
 	}
 	
+	static void AssertFails(DB db, string error)
+	{
+		DataTable appts = null;
+		Assert.False(db.GetAppointments(DateTime.Now, DateTime.Now, ref appts));
+		Assert.Equal(error, db.LastError);
+	}
+	
 	[Fact]
 	public void DentrixFailures()
 	{
-		DataTable appts = null;
-		DB db = new DB();
-		Assert.False(db.GetAppointments(DateTime.Now, DateTime.Now, ref appts));
-		Assert.Equal("No DMS Selected. Check DB Settings.", db.LastError);
-		
-		db = Saved("Dentrix", NewFolder());
-		Assert.False(db.GetAppointments(DateTime.Now, DateTime.Now, ref appts));
-		Assert.Equal("Cannot Find Database. Check DMS Settings.", db.LastError);
-		
-		db = Saved("Dentrix", ApptDat(NewFolder(), 100));
-		Assert.False(db.GetAppointments(DateTime.Now, DateTime.Now, ref appts));
-		Assert.Equal("Unknown Error 0x0002", db.LastError);
+		AssertFails(new DB(), "No DMS Selected. Check DB Settings.");
+		AssertFails(Saved("Dentrix", NewFolder()), "Cannot Find Database. Check DMS Settings.");
+		AssertFails(Saved("Dentrix", ApptDat(NewFolder(), 100)), "Unknown Error 0x0002");
 	}
 	
 	// abel.mdb for the stand-in: an SQLite file with the columns the three queries read.
@@ -215,9 +213,6 @@ public class DBTests
 	[Fact]
 	public void AbeldentWithoutDatabaseFails()
 	{
-		DataTable appts = null;
-		DB db = Saved("Abeldent", NewFolder());
-		Assert.False(db.GetAppointments(DateTime.Now, DateTime.Now, ref appts));
-		Assert.Equal("Cannot find Abel.mdb in DMS Path", db.LastError);
+		AssertFails(Saved("Abeldent", NewFolder()), "Cannot find Abel.mdb in DMS Path");
 	}
 }
