@@ -89,6 +89,7 @@ namespace GCal_for_Dentrix
                    rk.Close();
                    return true;
 				}
+				rk.Close();
             }
             
 			if (dmsType.Text=="Dentrix"){
@@ -137,10 +138,11 @@ namespace GCal_for_Dentrix
 		        File.Copy(dbPath.Text + @"\appt.dat",fname,true);
 		    }catch(Exception){
 		 	    _lastError = "Cannot Find Database. Check DMS Settings.";
+		 	    File.Delete(fname);
 		 	    return false;
 		    }
 			
-			BinaryReader r;
+			BinaryReader r = null;
 			int apptID, apptLen;
 			DateTime userDate, apptStart, apptEnd;
 			string pName, zone;
@@ -201,6 +203,8 @@ namespace GCal_for_Dentrix
 			   File.Delete(fname);
 			}catch(Exception){
 				_lastError = "Unknown Error 0x0002";
+				if (r!=null) r.Close();
+				File.Delete(fname);
 				return false;
 			}
 			return true;
@@ -252,6 +256,7 @@ namespace GCal_for_Dentrix
 		       rdr.Close();
 		    }catch(Exception){
 		        _lastError = "Internal Error 0x89A";
+		        cn.Close();
 		        return false;
 		    }
 		    
@@ -271,6 +276,7 @@ namespace GCal_for_Dentrix
 		       rdr.Close();
 		    }catch(Exception ex){
         		_lastError = "Internal Error 0x89B\n" + ex.ToString() ;
+        		cn.Close();
 		        return false;
 		    }
 			
@@ -312,9 +318,11 @@ namespace GCal_for_Dentrix
 		       rdr.Close();
 		    }catch(Exception ex){
 		    	_lastError = "Internal Error 0x51B\n" + ex.ToString();
+		    	cn.Close();
 		        return false;
 		    }
 			
+		   cn.Close();
 		   return true;
 		}
 		

@@ -191,10 +191,15 @@ public class DBTests
 			"2007-12-09 00:00:00", "1", "1899-12-30 08:00:00", 2,
 			"2007-12-10 00:00:00", "1", "1899-12-30 09:30:00", 3,
 			"2007-12-18 00:00:00", "1", "1899-12-30 10:00:00", 2);
-		DataTable appts = Appointments(Saved("Abeldent", dir), "2007-12-10", "2007-12-17");
+		DB db = Saved("Abeldent", dir);
+		DataTable appts = Appointments(db, "2007-12-10", "2007-12-17");
 		
 		Assert.Equal(1, appts.Rows.Count);
 		AssertRow(appts.Rows[0], "Smith Ann", "2007-12-10 09:30", "2007-12-10 10:15", "Chair One");
+		// Each fetch closes its connection, so a second one leaves no more files open.
+		int open = Directory.GetFiles("/proc/self/fd").Length;
+		Appointments(db, "2007-12-10", "2007-12-17");
+		Assert.Equal(open, Directory.GetFiles("/proc/self/fd").Length);
 	}
 	
 	[Fact]
