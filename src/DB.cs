@@ -301,7 +301,7 @@ namespace GCal_for_Dentrix
                	   x["ApptStartDateTime"] = startTime;
                	   // Length is a count of units, so 3 units of 10 minutes ends 30 minutes after
                	   // the start.
-               	   int diff = int.Parse((rdr.GetInt16(5) * units).ToString());
+               	   int diff = rdr.GetInt16(5) * units;
                	   x["ApptEndDateTime"] = startTime.AddMinutes(diff);
                	   
                	   string thisChair = (rdr.GetValue(3)==DBNull.Value ? "" : rdr.GetString(3));
