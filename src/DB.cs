@@ -131,9 +131,8 @@ namespace GCal_for_Dentrix
 		
 		bool GetDentrixAppointments(DateTime startDate, DateTime endDate, ref DataTable localAppts)
 		{
-    		string fname = "temp_appt.dat";
     		// Reads from a temporary copy rather than the live schedule file.
-    		fname = Path.GetTempFileName();
+    		string fname = Path.GetTempFileName();
     		try{
 		        File.Copy(dbPath.Text + @"\appt.dat",fname,true);
 		    }catch(Exception){
